@@ -156,8 +156,78 @@ internal partial class Module
         return c;
     }
 
+    private const ushort VendorID = 0x16C0;
+    private const ushort ProductID = 0x05DF;
+
+    private static unsafe void ce(controller* c)
+    {
+        Connect(c, &c->Device1, 0);
+    }
+
+    private static unsafe void cf(controller* c)
+    {
+        Connect(c, &c->Device2, 1);
+    }
+
+    private static unsafe void ci(controller* c)
+    {
+        Connect(c, &c->Device3, 2);
+    }
+
+    private static unsafe void cj(controller* c)
+    {
+        Connect(c, &c->Device4, 3);
+    }
+
+    private static unsafe void Connect(controller* c, device* d, int slot)
+    {
+        Guid guid;
+        HidD_GetHidGuid(&guid);
+        void* list = SetupDiGetClassDevsA(&guid, null, null, 0x12);
+        _SP_DEVICE_INTERFACE_DATA data;
+        data.cbSize = (uint)sizeof(_SP_DEVICE_INTERFACE_DATA);
+        for (int i = 0; SetupDiEnumDeviceInterfaces(list, null, &guid, (uint)i, &data) != 0; i++)
+        {
+            if (c->Index[0] == i || c->Index[1] == i || c->Index[2] == i || c->Index[3] == i)
+                continue;
+            uint size = 0;
+            SetupDiGetDeviceInterfaceDetailA(list, &data, null, 0, &size, null);
+            _SP_DEVICE_INTERFACE_DETAIL_DATA_A* detail = (_SP_DEVICE_INTERFACE_DETAIL_DATA_A*)malloc(size);
+            detail->cbSize = (uint)sizeof(_SP_DEVICE_INTERFACE_DETAIL_DATA_A);
+            void* handle = (void*)-1;
+            if (SetupDiGetDeviceInterfaceDetailA(list, &data, detail, size, null, null) != 0)
+                handle = CreateFileA(detail->DevicePath, 0xC0000000, 3, null, 3, 0, null);
+            free(detail);
+            if (handle == (void*)-1)
+                continue;
+            _HIDD_ATTRIBUTES attributes;
+            attributes.Size = (uint)sizeof(_HIDD_ATTRIBUTES);
+            if (HidD_GetAttributes(handle, &attributes) != 0 && attributes.VendorID == VendorID && attributes.ProductID == ProductID)
+            {
+                _HIDP_PREPARSED_DATA* preparsedData;
+                HidD_GetPreparsedData(handle, &preparsedData);
+                HidP_GetCaps(preparsedData, &d->Caps);
+                HidD_FreePreparsedData(preparsedData);
+                d->Handle = handle;
+                c->Index[slot] = i;
+                c->Connected[slot] = 1;
+                break;
+            }
+            CloseHandle(handle);
+        }
+        SetupDiDestroyDeviceInfoList(list);
+    }
+
     public static unsafe void Destroy(controller* c)
     {
+        if (c->Connected[0] != 0)
+            CloseHandle(c->Device1.Handle);
+        if (c->Connected[1] != 0)
+            CloseHandle(c->Device2.Handle);
+        if (c->Connected[2] != 0)
+            CloseHandle(c->Device3.Handle);
+        if (c->Connected[3] != 0)
+            CloseHandle(c->Device4.Handle);
     }
 
     public static unsafe bool SendReport1(controller* c, int value1, int value2, int value3, int value4, int value5, int value6, int value7, int value8, int value9)
@@ -248,7 +318,8 @@ internal partial class Module
 
     public static unsafe int WinMain(HINSTANCE__* hInstance, HINSTANCE__* hPrevInstance, sbyte* lpCmdLine, int nCmdShow)
     {
-        Thread.CurrentThread.TrySetApartmentState(ApartmentState.STA);
+        if (Thread.CurrentThread.GetApartmentState() != ApartmentState.STA)
+            Thread.CurrentThread.TrySetApartmentState(ApartmentState.STA);
         Application.Run(new controllerGUI.Form1());
         return 0;
     }

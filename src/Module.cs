@@ -149,32 +149,32 @@ internal partial class Module
         c->Connected[1] = 0;
         c->Connected[2] = 0;
         c->Connected[3] = 0;
-        ce(c);
-        cf(c);
-        ci(c);
-        cj(c);
+        Connect1(c);
+        Connect2(c);
+        Connect3(c);
+        Connect4(c);
         return c;
     }
 
     private const ushort VendorID = 0x16C0;
     private const ushort ProductID = 0x05DF;
 
-    private static unsafe void ce(controller* c)
+    private static unsafe void Connect1(controller* c)
     {
         Connect(c, &c->Device1, 0);
     }
 
-    private static unsafe void cf(controller* c)
+    private static unsafe void Connect2(controller* c)
     {
         Connect(c, &c->Device2, 1);
     }
 
-    private static unsafe void ci(controller* c)
+    private static unsafe void Connect3(controller* c)
     {
         Connect(c, &c->Device3, 2);
     }
 
-    private static unsafe void cj(controller* c)
+    private static unsafe void Connect4(controller* c)
     {
         Connect(c, &c->Device4, 3);
     }
